@@ -12,7 +12,7 @@ using System.Windows.Automation;
 public sealed class TargetMemory {
     public string Executable;
     public List<Part> Path;
-    static string FilePath { get { return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VelmeVikWechatCollector", "target.json"); } }
+    internal static string FilePath { get { return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VelmeVikWechatCollector", "target.json"); } }
     static Part Describe(AutomationElement element) { var c = element.Current; return new Part { ClassName = c.ClassName, Id = c.AutomationId, Type = c.ControlType.Id }; }
     static bool Matches(AutomationElement element, Part part) { var c = element.Current; return c.ClassName == part.ClassName && c.AutomationId == part.Id && c.ControlType.Id == part.Type; }
     public static TargetMemory Save(AutomationElement element) {
