@@ -25,6 +25,9 @@ namespace System.Windows.Automation {
         internal string Key { get { return ClassName + "|" + ControlType; } }
     }
 
+    /// <summary>The desktop file: a line that says what it is, and the top-level windows, topmost first.</summary>
+    sealed class DesktopFile { public string About; public List<DesktopNode> Windows = new List<DesktopNode>(); }
+
     /// <summary>
     /// Holds the desktop read from the file and polls the file every 250 ms. A file that does not
     /// parse (caught mid-write) keeps the old tree until the next poll.
@@ -37,9 +40,9 @@ namespace System.Windows.Automation {
         static Desktop() { Reload(); }
         static bool Reload() {
             try {
-                string text = string.IsNullOrEmpty(file) || !File.Exists(file) ? "[]" : File.ReadAllText(file);
+                string text = string.IsNullOrEmpty(file) || !File.Exists(file) ? "{}" : File.ReadAllText(file);
                 if (text == lastText) return false;
-                windows = new JavaScriptSerializer().Deserialize<List<DesktopNode>>(text) ?? new List<DesktopNode>(); lastText = text; return true;
+                windows = new JavaScriptSerializer().Deserialize<DesktopFile>(text).Windows ?? new List<DesktopNode>(); lastText = text; return true;
             } catch { return false; }
         }
         /// <summary>
