@@ -93,8 +93,9 @@ public sealed class AssistIdentity : IDisposable {
             if (ok) {
                 // Reads exactly Content-Length bytes. An early close throws and no reply is sent.
                 var rawBody = new byte[length]; int total = 0; while (total < length) { int read = stream.Read(rawBody, total, length - total); if (read <= 0) throw new IOException(); total += read; }
-                // The strict decoder throws on invalid UTF-8.
-                var values = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(new UTF8Encoding(false, true).GetString(rawBody));
+                // The strict decoder throws on invalid UTF-8; that, or a body that is not a JSON
+                // object, leaves values null and is refused like any other failure.
+                Dictionary<string, object> values; try { values = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(new UTF8Encoding(false, true).GetString(rawBody)); } catch (Exception) { values = null; }
                 // The body must be an object whose only member is a string nickname.
                 string name = values != null && values.Count == 1 && values.ContainsKey("nickname") ? values["nickname"] as string : null;
                 ok = ValidName(name);

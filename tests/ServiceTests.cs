@@ -32,6 +32,7 @@ public class ServiceTests {
             Assert.StartsWith("HTTP/1.1 403", Http.Identity(identity.Port, 2, identity.Read(1).token, "{\"nickname\":\"小明\"}"));
             Assert.StartsWith("HTTP/1.1 403", Http.Identity(identity.Port, 2, token, "{\"nickname\":\"小明\",\"x\":1}"));
             Assert.StartsWith("HTTP/1.1 403", Http.Identity(identity.Port, 2, token, "{\"nickname\":\"小\u202e明\"}"));
+            Assert.StartsWith("HTTP/1.1 403", Http.Identity(identity.Port, 2, token, "nickname=小明"));
             Assert.Equal("", identity.Read(2).nickname); Assert.False(identity.IsFresh(2));
             Assert.StartsWith("HTTP/1.1 204", Http.Identity(identity.Port, 2, token, "{\"nickname\":\"小明\"}"));
             Assert.Equal("小明", identity.Read(2).nickname); Assert.True(identity.IsFresh(2)); Assert.False(identity.IsFresh(1));
