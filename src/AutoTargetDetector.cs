@@ -12,8 +12,6 @@ using System.Windows.Automation;
 /// </summary>
 public static class AutoTargetDetector {
     public sealed class Result { public AutomationElement Element; public string Message; }
-    /// <summary>The footer pattern that Collector.CleanFloatingText removes.</summary>
-    const string Footer = @"(?:^|\s+)按\s*(?:左\s*)?Ctrl(?:\s*\+?\s*(?:A|Win\s*\+?\s*Shift|Shift\s*\+?\s*Win))?\s*或\s*Esc\s*结束\s*$";
     const string Key = @"(?:[左右]\s*)?(?:Ctrl|Shift|Alt|Win|Esc)";
     static readonly Regex Shortcut = new Regex(@"^\s*" + Key + @"(?:\s*\+\s*(?:" + Key + @"|A))*\s*$", RegexOptions.IgnoreCase);
 
@@ -21,7 +19,7 @@ public static class AutoTargetDetector {
     /// The chat app names its widgets mmui::…; the voice-input window's class carries Voice.
     /// </summary>
     public static bool IsVoiceWindow(string className) { return (className ?? "").StartsWith("mmui::", StringComparison.Ordinal) && className.IndexOf("Voice", StringComparison.OrdinalIgnoreCase) >= 0; }
-    public static bool HasSpeechFooter(string text) { return Regex.IsMatch(text ?? "", Footer, RegexOptions.IgnoreCase); }
+    public static bool HasSpeechFooter(string text) { return Regex.IsMatch(text ?? "", Collector.SpeechFooter, RegexOptions.IgnoreCase); }
     /// <summary>An element name that carries the whole speech: text, then the footer.</summary>
     public static bool IsSpeechPanel(string name) { return HasSpeechFooter(name) && IsSpeech(name); }
     /// <summary>Only a key hint such as Ctrl, 左Ctrl, Esc or Ctrl+A, never speech.</summary>

@@ -436,12 +436,15 @@ public class Collector : Form {
         } catch(Exception ex) { if (running && version == generation) { Stop(); selected=null; target.Text="请重新选择文字控件"; status.Text="控件暂不可用，等待自动重新连接："+ex.Message; } } finally { busy=false; if (pendingRead && running && !IsDisposed) { pendingRead=false; Changed(generation); } }
     }
 
+    /// <summary>The voice window's "press Ctrl … or Esc to end" footer, at the end of a text.</summary>
+    internal const string SpeechFooter = @"(?:^|\s+)按\s*(?:左\s*)?Ctrl(?:\s*\+?\s*(?:A|Win\s*\+?\s*Shift|Shift\s*\+?\s*Win))?\s*或\s*Esc\s*结束\s*$";
+
     /// <summary>
     /// Removes a trailing "press Ctrl / Ctrl+A / Ctrl+Win+Shift ... or Esc to end" hint from the
     /// voice window, with flexible spacing and case. Null becomes an empty string.
     /// </summary>
     public static string CleanFloatingText(string text) {
-        return Regex.Replace(text ?? "", @"(?:^|\s+)按\s*(?:左\s*)?Ctrl(?:\s*\+?\s*(?:A|Win\s*\+?\s*Shift|Shift\s*\+?\s*Win))?\s*或\s*Esc\s*结束\s*$", "", RegexOptions.IgnoreCase).Trim();
+        return Regex.Replace(text ?? "", SpeechFooter, "", RegexOptions.IgnoreCase).Trim();
     }
 
     /// <summary>
@@ -535,7 +538,7 @@ public class Collector : Form {
             var t=type(node); string current=name(node) ?? ""; 
             // A speech-panel image adds its cleaned text once, keeps its footer for the end of the
             // result, and its children are not walked.
-            if (t==ControlType.Image && AutoTargetDetector.IsSpeechPanel(current)) { lines.Add(CleanFloatingText(current)); shortcut=Regex.Match(current, @"(?:^|\s+)按\s*(?:左\s*)?Ctrl(?:\s*\+?\s*(?:A|Win\s*\+?\s*Shift|Shift\s*\+?\s*Win))?\s*或\s*Esc\s*结束\s*$", RegexOptions.IgnoreCase).Value.Trim(); continue; }
+            if (t==ControlType.Image && AutoTargetDetector.IsSpeechPanel(current)) { lines.Add(CleanFloatingText(current)); shortcut=Regex.Match(current, SpeechFooter, RegexOptions.IgnoreCase).Value.Trim(); continue; }
             // A node that holds only the footer replaces the saved footer, so the footer is added
             // once at the end and never among the speech lines.
             if (AutoTargetDetector.HasSpeechFooter(current) && string.IsNullOrWhiteSpace(CleanFloatingText(current))) shortcut=current;
