@@ -18,8 +18,9 @@ public class CaptureTests {
                 Assert.StartsWith("采集内容 · 家人们晚上好\n下单立减三十元\n", Ui.Text(form, "captureLog"));
                 Assert.Equal("微信输入法已连接", badge.Text);
                 Assert.All(new[] { 1, 2, 3 }, i => Assert.Single(form.Controls.Find("accountRow" + i, true)));
-                Assert.Contains("\"enabled\":true,\"text\":\"家人们晚上好\\n下单立减三十元\"", Ui.Off(Http.Snapshot));
-                Assert.Contains("\"mode\":\"控件\"", Ui.Off(Http.Snapshot));
+                string snapshot = Ui.Off(Http.Snapshot);
+                Assert.Contains("\"enabled\":true,\"text\":\"家人们晚上好\\n下单立减三十元\"", snapshot);
+                Assert.Contains("\"mode\":\"控件\"", snapshot);
                 Desk.Show(Desk.Voice("家人们晚上好", "现在下单再送杯套"));
                 Assert.True(Ui.Until(() => Ui.Text(form, "captureLog").Contains("现在下单再送杯套")));
                 Assert.Contains("现在下单再送杯套", Ui.Off(Http.Snapshot));

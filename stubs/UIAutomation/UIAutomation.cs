@@ -36,6 +36,7 @@ namespace System.Windows.Automation {
         static readonly string file = Environment.GetEnvironmentVariable("COLLECTOR_DESKTOP");
         static volatile List<DesktopNode> windows = new List<DesktopNode>();
         static string lastText; static int polling;
+        static readonly int pid = Diagnostics.Process.GetCurrentProcess().Id;
         static readonly System.Threading.Timer poll = new System.Threading.Timer(_ => { if (System.Threading.Interlocked.Exchange(ref polling, 1) == 0) try { if (Reload()) Automation.Raise(); } finally { polling = 0; } }, null, 250, 250);
         static Desktop() { Reload(); }
         static bool Reload() {
@@ -51,7 +52,6 @@ namespace System.Windows.Automation {
         /// </summary>
         internal static DesktopNode Root() {
             var root = new DesktopNode { ClassName = "#32769", ControlType = "Pane", Name = "桌面", Children = new List<DesktopNode>(windows) };
-            int pid = Diagnostics.Process.GetCurrentProcess().Id;
             try { foreach (var f in Application.OpenForms.Cast<Form>().ToArray()) root.Children.Add(new DesktopNode { ClassName = "WindowsForms10.Window.8.app", ControlType = "Window", Name = f.Text, ProcessId = pid, IsOffscreen = !f.Visible, Bounds = new double[] { f.Left, f.Top, f.Width, f.Height } }); } catch (InvalidOperationException) { }
             return root;
         }
