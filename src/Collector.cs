@@ -414,9 +414,9 @@ public class Collector : Form {
         // OCR is tried only when the automation read is blank and the element supports it. The ocr
         // flag selects the source label that is published.
         try { bool ocr = false; var readTask = Task.Run(() => { string read = ReadText(element); if (string.IsNullOrWhiteSpace(read) && QtSpeechOcr.Supports(element)) { ocr = true; return QtSpeechOcr.Read(element); } return read; });
-            // A hung automation call cannot be cancelled. Capture stops, and the orphaned task's
-            // exception is observed so it is not left unobserved.
-            if (await Task.WhenAny(readTask, Task.Delay(6000)) != readTask) { Stop(); status.Text="控件读取超时，请重新选择；持续无响应时重开工具。"; await readTask.ContinueWith(t => { var ignored = t.Exception; }); return; }
+            // A hung automation call cannot be cancelled. Capture stops without waiting for it, and
+            // the orphaned task's exception is observed so it is not left unobserved.
+            if (await Task.WhenAny(readTask, Task.Delay(6000)) != readTask) { Stop(); status.Text="控件读取超时，请重新选择；持续无响应时重开工具。"; var ignored = readTask.ContinueWith(t => { var unused = t.Exception; }); return; }
             string text=await readTask; if (!running || version != generation || IsDisposed) return;
             // Blank text and bare app names both count as empty reads.
             if (string.IsNullOrWhiteSpace(text) || IsMetadataText(text)) {

@@ -86,7 +86,7 @@ public sealed class LocalBridge : IDisposable {
                     }
                     int status = 200;
                     string json;
-                    if (request != "GET /snapshot HTTP/1.1" || host != "127.0.0.1:18765" || client_id != "wechat-collector" || origin.Length > 0 && !origin.StartsWith("chrome-extension://", StringComparison.Ordinal)) {
+                    if (request != "GET /snapshot HTTP/1.1" || host != "127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port || client_id != "wechat-collector" || origin.Length > 0 && !origin.StartsWith("chrome-extension://", StringComparison.Ordinal)) {
                         status = 403;
                         json = "{\"error\":\"extension request required\"}";
                     } else lock (gate) json = new JavaScriptSerializer().Serialize(new {

@@ -16,12 +16,12 @@ public sealed class TargetMemory {
     static Part Describe(AutomationElement element) { var c = element.Current; return new Part { ClassName = c.ClassName, Id = c.AutomationId, Type = c.ControlType.Id }; }
     static bool Matches(AutomationElement element, Part part) { var c = element.Current; return c.ClassName == part.ClassName && c.AutomationId == part.Id && c.ControlType.Id == part.Type; }
     public static TargetMemory Save(AutomationElement element) {
-        var path = new List<Part>(); var walker = TreeWalker.RawViewWalker; var current = element;
+        var path = new List<Part>(); var walker = TreeWalker.RawViewWalker; var current = element; bool top = false;
         int pid = element.Current.ProcessId; string exe = Process.GetProcessById(pid).MainModule.FileName;
         // Walks upward. Path[0] ends up as the top-level window just under the desktop root.
         for (int depth = 0; depth < 32; depth++) {
             var part = Describe(current); var parent = walker.GetParent(current);
-            if (parent == null || parent.Equals(AutomationElement.RootElement)) { path.Insert(0, part); break; }
+            if (parent == null || parent.Equals(AutomationElement.RootElement)) { path.Insert(0, part); top = true; break; }
             int index = 0; var sibling = walker.GetFirstChild(parent);
             // Index counts earlier siblings that look the same, choosing among lookalikes. It is
             // -1 when the element is not found under its parent.
@@ -29,7 +29,7 @@ public sealed class TargetMemory {
             part.Index = sibling == null ? -1 : index; path.Insert(0, part); current = parent;
         }
         // Reaching 32 levels without the root throws rather than saving a truncated path.
-        if (path.Count == 0 || path.Count >= 32) throw new Exception("控件层级过深，无法安全记忆");
+        if (path.Count == 0 || !top) throw new Exception("控件层级过深，无法安全记忆");
         var memory = new TargetMemory { Executable = exe, Path = path };
         Directory.CreateDirectory(System.IO.Path.GetDirectoryName(FilePath));
         File.WriteAllText(FilePath, new JavaScriptSerializer().Serialize(memory)); return memory;

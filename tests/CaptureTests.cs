@@ -1,4 +1,7 @@
+using System;
+using System.Diagnostics;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
@@ -33,7 +36,12 @@ public class CaptureTests {
     }
 
     [Fact]
-    public void ReadsRememberedQtWindowByOcr() {
+    public void ReadsRememberedQtWindowByOcrAgainAfterAHungRead() {
+        // The first OCR run hangs: this tesseract removes itself and sleeps, so once the read has
+        // timed out, capture restarted by the reconnect tick must reach the real one.
+        string bin = Path.Combine(Desk.Data, "hung"), hung = Path.Combine(bin, "tesseract");
+        Directory.CreateDirectory(bin); File.WriteAllText(hung, "#!/bin/sh\nrm \"$0\"\nexec sleep 60\n"); Process.Start("chmod", "+x " + hung).WaitForExit();
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
         Ui.Run(() => {
             var screen = new Form { FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(20, 900, 600, 80), BackColor = Color.White };
             screen.Controls.Add(new Label { Text = "欢迎来到直播间", Font = CollectorTheme.Ui(26), ForeColor = Color.Black, Dock = DockStyle.Fill });
@@ -42,7 +50,7 @@ public class CaptureTests {
             TargetMemory.Save(Desk.Top()[0]);
             var form = Start();
             try {
-                Assert.True(Ui.Until(() => Ui.Text(form, "captureLog").StartsWith("局部OCR · ")), Ui.Text(form, "captureLog"));
+                Assert.True(Ui.Until(() => Ui.Text(form, "captureLog").StartsWith("局部OCR · "), 30), Ui.Text(form, "captureLog"));
                 Assert.Contains("欢迎来到直播间", Ui.Text(form, "captureLog").Replace(" ", ""));
                 Assert.Contains("\"mode\":\"局部OCR\"", Ui.Off(Http.Snapshot));
             } finally { form.Close(); screen.Close(); }

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Xunit;
@@ -21,6 +23,8 @@ public class ServiceTests {
             bridge.Enable(false);
             Assert.Contains("\"enabled\":false,\"text\":\"\"", Http.Snapshot());
         }
+        var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+        using (new LocalBridge(port)) Assert.StartsWith("HTTP/1.1 200", Http.Send(port, "GET /snapshot HTTP/1.1\r\nHost: 127.0.0.1:" + port + "\r\nX-Collector-Client: wechat-collector\r\n"));
     }
 
     [Fact]
