@@ -63,7 +63,7 @@ public static class AutoTargetDetector {
         var chain = new List<AutomationElement>(); var root = AutomationElement.RootElement;
         for (var e = element; e != null && !e.Equals(root) && chain.Count < 32; e = TreeWalker.RawViewWalker.GetParent(e)) chain.Add(e);
         for (int i = chain.Count - 1; i >= 0; i--) if (IsVoiceWindow(chain[i].Current.ClassName)) return chain[i];
-        foreach (var e in chain) { string raw = Collector.ReadRawText(e); if (HasSpeechFooter(raw) && IsSpeech(raw)) return e; }
+        foreach (var e in chain) if (IsSpeechPanel(Collector.ReadRawText(e))) return e;
         for (int i = chain.Count - 1; i >= 0; i--) if (QtSpeechOcr.Supports(chain[i])) return chain[i];
         return null;
     }
