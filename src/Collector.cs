@@ -511,9 +511,9 @@ public class Collector : Form {
             if (!string.IsNullOrWhiteSpace(value)) return value;
         }
         if (element.Current.ControlType==ControlType.Pane || element.Current.ControlType==ControlType.Group || element.Current.ControlType==ControlType.Window || element.Current.ControlType==ControlType.Custom || element.Current.ControlType==ControlType.Image) {
-            var visible=element.Current.ProcessId;
+            var pid=element.Current.ProcessId;
             return ReadPanelTree(element, n=>n.Current.ControlType, n=>n.Current.Name,
-                n=>n.Current.ProcessId==visible && !n.Current.IsOffscreen,
+                n=>n.Current.ProcessId==pid && !n.Current.IsOffscreen,
                 n=>TreeWalker.RawViewWalker.GetFirstChild(n), n=>TreeWalker.RawViewWalker.GetNextSibling(n));
         }
         // Other control types give an empty string unless they are Text with a name that is not
