@@ -70,13 +70,13 @@ public sealed class LocalBridge : IDisposable {
                     // leaveOpen keeps the stream usable for writing the response.
                     var reader = new StreamReader(stream, Encoding.ASCII, false, 1024, true);
                     string request = reader.ReadLine();
-                    int fields = request == null ? 0 : request.Length;
+                    int headerLength = request == null ? 0 : request.Length;
                     string host = "", client_id = "", origin = "";
                     for (string line; (line = reader.ReadLine()) != null && line.Length > 0; ) {
-                        fields += line.Length;
+                        headerLength += line.Length;
                         // Over 8192 header characters, or a line without a colon, drops the
                         // connection with no reply.
-                        if (fields > 8192) return;
+                        if (headerLength > 8192) return;
                         int colon = line.IndexOf(':');
                         if (colon < 0) return;
                         string name = line.Substring(0, colon).Trim(), value = line.Substring(colon + 1).Trim();
