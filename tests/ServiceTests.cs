@@ -24,7 +24,7 @@ public class ServiceTests {
             Assert.Contains("\"enabled\":false,\"text\":\"\"", Http.Snapshot());
         }
         var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
-        using (new LocalBridge(port)) Assert.StartsWith("HTTP/1.1 200", Http.Send(port, "GET /snapshot HTTP/1.1\r\nHost: 127.0.0.1:" + port + "\r\nX-Collector-Client: wechat-collector\r\n"));
+        using (new LocalBridge(port)) Assert.StartsWith("HTTP/1.1 200", Http.Snapshot(port));
     }
 
     [Fact]

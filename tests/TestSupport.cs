@@ -86,6 +86,8 @@ static class Http {
             return new StreamReader(stream, Encoding.UTF8).ReadToEnd();
         }
     }
-    public static string Snapshot() { return Send(18765, "GET /snapshot HTTP/1.1\r\nHost: 127.0.0.1:18765\r\nX-Collector-Client: wechat-collector\r\n"); }
+    public static string Snapshot() { return Snapshot(18765); }
+    /// <summary>The plug-in's own request for the bridge on the given port.</summary>
+    public static string Snapshot(int port) { return Send(port, "GET /snapshot HTTP/1.1\r\nHost: 127.0.0.1:" + port + "\r\nX-Collector-Client: wechat-collector\r\n"); }
     public static string Identity(int port, int slot, string token, string body) { return Send(port, "POST /identity/" + slot + " HTTP/1.1\r\nHost: 127.0.0.1:" + port + "\r\nX-Velmevik-Slot: " + token + "\r\nContent-Type: application/json\r\n", body); }
 }
